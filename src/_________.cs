@@ -171,9 +171,8 @@ namespace TaskbarClockGuard
 
         public GuardContext(bool background)
         {
-            _ui = SynchronizationContext.Current;
-
             _menu = new ContextMenuStrip();
+            _ui = SynchronizationContext.Current;
             _status = new ToolStripMenuItem("任务栏时钟守护：运行中");
             // A disabled item acts only as a status label; UpdateMenuStatus rewrites its text.
             _status.Enabled = false;

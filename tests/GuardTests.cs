@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -11,6 +15,82 @@ namespace TaskbarClockGuard.Tests
     public class GuardTests
     {
         static readonly Assembly Guard = Assembly.Load("TaskbarClockGuard");
+        static readonly string Clock = Path.Combine(TempFolder(), "clock.txt");
+        static readonly string Stale = DateTime.Now.AddHours(5).ToString("HH:mm");
+
+        static readonly BlockingCollection<Action> UiWork = StartUiThread();
+
+        /// Mono's Windows Forms marshals posts to the first thread that made a control, so every
+        /// test's UI runs on this one thread.
+        static BlockingCollection<Action> StartUiThread()
+        {
+            BlockingCollection<Action> work = new BlockingCollection<Action>();
+            Thread thread = new Thread(delegate () { foreach (Action body in work.GetConsumingEnumerable()) { body(); } });
+            thread.IsBackground = true;
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return work;
+        }
+
+        /// Runs a test's UI with no SynchronizationContext yet, as on a new thread, and ends the
+        /// stand-in Explorers it caused.
+        static void Sta(Action body)
+        {
+            Exception error = null;
+            EndExplorers();
+            using (ManualResetEventSlim done = new ManualResetEventSlim())
+            {
+                UiWork.Add(delegate ()
+                {
+                    SynchronizationContext.SetSynchronizationContext(null);
+                    try { body(); } catch (Exception ex) { error = ex; }
+                    done.Set();
+                });
+                done.Wait();
+            }
+            EndExplorers();
+            if (error != null) { throw new Exception("UI thread failed", error); }
+        }
+
+        static object NewContext(bool background)
+        {
+            Environment.SetEnvironmentVariable("TASKBAR_CLOCK", Clock);
+            return Activator.CreateInstance(Guard.GetType("TaskbarClockGuard.GuardContext"), new object[] { background });
+        }
+
+        static object Call(object target, string name, params object[] args)
+        {
+            Type type = target as Type ?? target.GetType();
+            return type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).Invoke(target is Type ? null : target, args);
+        }
+
+        static object Field(object context, string name)
+        {
+            return context.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(context);
+        }
+
+        static void ShowClock(string text)
+        {
+            File.WriteAllText(Clock, text);
+        }
+
+        static int[] Explorers()
+        {
+            return Process.GetProcessesByName("explorer").Select(p => p.Id).ToArray();
+        }
+
+        static void EndExplorers()
+        {
+            foreach (Process p in Process.GetProcessesByName("explorer")) { p.Kill(); p.WaitForExit(); }
+        }
+
+        /// Pumps the thread's messages until the condition holds or the seconds pass.
+        static bool WaitFor(Func<bool> condition, int seconds)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!condition() && DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(50); }
+            return condition();
+        }
 
         static string TempFolder(params string[] files)
         {
@@ -33,6 +113,43 @@ namespace TaskbarClockGuard.Tests
             Assert.True(guard.WaitForExit(20000));
             Assert.Equal(0, guard.ExitCode);
             Assert.True(File.Exists(Path.Combine(folder, "桌面时钟自动守护.cmd")));
+        }
+
+        [Fact]
+        public void StaleClockRestartsExplorerAfterTwoMismatches()
+        {
+            Sta(delegate ()
+            {
+                using (IDisposable context = (IDisposable)NewContext(true))
+                {
+                    // A match between two mismatches starts the count again.
+                    foreach (string shown in new string[] { Stale, DateTime.Now.ToString("HH:mm"), Stale })
+                    {
+                        ShowClock(shown);
+                        Call(context, "CheckTimerTick", null, EventArgs.Empty);
+                    }
+                    Assert.False(WaitFor(() => Explorers().Length > 0, 3));
+                    Call(context, "CheckTimerTick", null, EventArgs.Empty);
+                    Assert.True(WaitFor(() => Explorers().Length == 1 && File.ReadAllText(Clock).Trim() == DateTime.Now.ToString("HH:mm"), 15));
+                }
+            });
+        }
+
+        [Fact]
+        public void TimeChangeBurstRestartsExplorerOnce()
+        {
+            Sta(delegate ()
+            {
+                using (IDisposable context = (IDisposable)NewContext(true))
+                {
+                    for (int i = 0; i < 3; i++) { Call(context, "TimeChanged", null, EventArgs.Empty); }
+                    Assert.True(WaitFor(() => Explorers().Length == 1, 10));
+                    int[] first = Explorers();
+                    WaitFor(() => false, 4);
+                    Assert.Equal(first, Explorers());
+                    Assert.Equal("系统时间已变化", Field(context, "_reason"));
+                }
+            });
         }
     }
 }
