@@ -224,7 +224,6 @@ namespace TaskbarClockGuard
             SystemEvents.SessionSwitch += new SessionSwitchEventHandler(SessionChanged);
             Application.ApplicationExit += new EventHandler(ApplicationExit);
 
-            UpdateMenuStatus();
             // Only an interactive launch asks about auto-start. If no entry exists it offers to
             // create one; otherwise it just confirms with a balloon.
             if (!background)
@@ -244,6 +243,7 @@ namespace TaskbarClockGuard
                     Balloon("任务栏时钟自动修复正在运行", "系统时间变化或任务栏时钟卡住时会自动刷新。");
                 }
             }
+            UpdateMenuStatus();
         }
 
         private void RestartTimerTick(object sender, EventArgs e)

@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using Timer = System.Windows.Forms.Timer;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -67,6 +68,32 @@ namespace TaskbarClockGuard.Tests
         static object Field(object context, string name)
         {
             return context.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(context);
+        }
+
+        static ToolStripItem Item(object context, string name)
+        {
+            return (ToolStripItem)Field(context, name);
+        }
+
+        /// Starts a timer that answers the next message box and keeps its text.
+        static Func<string> Answer(DialogResult answer)
+        {
+            string text = null;
+            Timer timer = new Timer { Interval = 100 };
+            timer.Tick += delegate
+            {
+                foreach (Form box in Application.OpenForms)
+                {
+                    Button button = box.Controls.OfType<Button>().FirstOrDefault(b => b.Text == answer.ToString());
+                    if (button == null) { continue; }
+                    timer.Dispose();
+                    text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+                    button.PerformClick();
+                    return;
+                }
+            };
+            timer.Start();
+            return () => text;
         }
 
         static void ShowClock(string text)
@@ -148,6 +175,44 @@ namespace TaskbarClockGuard.Tests
                     WaitFor(() => false, 4);
                     Assert.Equal(first, Explorers());
                     Assert.Equal("系统时间已变化", Field(context, "_reason"));
+                }
+            });
+        }
+
+        [Fact]
+        public void FirstRunQuestionWritesTheStartupEntryOnYesOnly()
+        {
+            Sta(delegate ()
+            {
+                Directory.SetCurrentDirectory(TempFolder());
+                Answer(DialogResult.No);
+                ((IDisposable)NewContext(false)).Dispose();
+                Assert.Empty(Directory.GetFiles("."));
+                Answer(DialogResult.Yes);
+                using (IDisposable context = (IDisposable)NewContext(false))
+                {
+                    Assert.Contains("--background", File.ReadAllText("任务栏时钟自动修复.cmd"));
+                    Assert.Equal("任务栏时钟守护：已启用", Item(context, "_status").Text);
+                    Assert.Equal("关闭开机自动守护", Item(context, "_autoStart").Text);
+                }
+            });
+        }
+
+        [Fact]
+        public void AutoStartItemTurnsTheEntryOnAndOff()
+        {
+            Sta(delegate ()
+            {
+                Directory.SetCurrentDirectory(TempFolder());
+                using (IDisposable context = (IDisposable)NewContext(true))
+                {
+                    ToolStripItem status = Item(context, "_status"), autoStart = Item(context, "_autoStart");
+                    autoStart.PerformClick();
+                    Assert.Contains("--background", File.ReadAllText("任务栏时钟自动修复.cmd"));
+                    Assert.Equal(new[] { "任务栏时钟守护：已启用", "关闭开机自动守护" }, new[] { status.Text, autoStart.Text });
+                    autoStart.PerformClick();
+                    Assert.False(File.Exists("任务栏时钟自动修复.cmd"));
+                    Assert.Equal(new[] { "任务栏时钟守护：本次运行有效", "启用开机自动守护" }, new[] { status.Text, autoStart.Text });
                 }
             });
         }
