@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 using Timer = System.Windows.Forms.Timer;
 
@@ -73,6 +74,11 @@ namespace TaskbarClockGuard.Tests
         static ToolStripItem Item(object context, string name)
         {
             return (ToolStripItem)Field(context, name);
+        }
+
+        static void Click(object context, string text)
+        {
+            ((ContextMenuStrip)Field(context, "_menu")).Items.Cast<ToolStripItem>().First(item => item.Text == text).PerformClick();
         }
 
         /// Starts a timer that answers the next message box and keeps its text.
@@ -215,6 +221,125 @@ namespace TaskbarClockGuard.Tests
                     Assert.Equal(new[] { "任务栏时钟守护：本次运行有效", "启用开机自动守护" }, new[] { status.Text, autoStart.Text });
                 }
             });
+        }
+
+        [Fact]
+        public void BackgroundStartRemovesTheOlderHelper()
+        {
+            string folder = TempFolder("桌面时钟自动守护.lnk", "桌面时钟自动守护.cmd");
+            string helper = Path.Combine(TempFolder(), "桌面时钟自动守护");
+            File.Copy("/bin/sleep", helper);
+            Process older = Process.Start(helper, "60");
+            Process guard = StartGuard(folder, "--background");
+            try
+            {
+                Assert.True(older.WaitForExit(20000));
+                Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(folder).Length == 0, 10000));
+            }
+            finally { guard.Kill(); }
+        }
+
+        [Fact]
+        public void SecondInstanceReturnsAtOnce()
+        {
+            using (new Mutex(true, @"Local\TaskbarClockGuard_8B7E21C4"))
+            {
+                object result = null;
+                Thread main = new Thread(delegate () { result = Call(Guard.GetType("TaskbarClockGuard.Program"), "Main", new object[] { new string[] { "--background" } }); });
+                main.IsBackground = true;
+                main.Start();
+                Assert.True(main.Join(10000));
+                Assert.Equal(0, result);
+            }
+        }
+
+        [Fact]
+        public void ResumeAndUnlockStartTheCountAgain()
+        {
+            Sta(delegate ()
+            {
+                using (IDisposable context = (IDisposable)NewContext(true))
+                {
+                    Timer restart = (Timer)Field(context, "_restartTimer");
+                    ShowClock(Stale);
+                    Call(context, "CheckTimerTick", null, EventArgs.Empty);
+                    Call(context, "PowerChanged", null, new PowerModeChangedEventArgs(PowerModes.Resume));
+                    Call(context, "CheckTimerTick", null, EventArgs.Empty);
+                    Call(context, "SessionChanged", null, new SessionSwitchEventArgs(SessionSwitchReason.SessionUnlock));
+                    Call(context, "CheckTimerTick", null, EventArgs.Empty);
+                    Assert.False(WaitFor(() => restart.Enabled, 1));
+                    Call(context, "CheckTimerTick", null, EventArgs.Empty);
+                    Assert.True(WaitFor(() => restart.Enabled, 1));
+                }
+            });
+        }
+
+        [Fact]
+        public void RefreshItemRestartsAHungExplorer()
+        {
+            Sta(delegate ()
+            {
+                using (IDisposable context = (IDisposable)NewContext(true))
+                {
+                    Process hung = Process.Start("explorer.exe");
+                    Process.Start("kill", "-STOP " + hung.Id).WaitForExit();
+                    ShowClock(Stale);
+                    Click(context, "立即刷新任务栏时钟");
+                    Assert.True(hung.WaitForExit(5000));
+                    Assert.True(WaitFor(() => Explorers().Length == 1 && File.ReadAllText(Clock).Trim() == DateTime.Now.ToString("HH:mm"), 10));
+                }
+            });
+        }
+
+        [Fact]
+        public void HelpItemShowsTheHelpBox()
+        {
+            Sta(delegate ()
+            {
+                using (IDisposable context = (IDisposable)NewContext(true))
+                {
+                    Func<string> help = Answer(DialogResult.OK);
+                    Click(context, "使用说明");
+                    Assert.Contains("每 20 秒", help());
+                }
+            });
+        }
+
+        [Fact]
+        public void ExitItemEndsTheProgram()
+        {
+            Sta(delegate ()
+            {
+                ApplicationContext context = (ApplicationContext)NewContext(true);
+                int ticks = 0;
+                using (Timer timer = new Timer { Interval = 200 })
+                {
+                    // Clicks 退出 once; should Run go on, ends it after 5 s so the test fails.
+                    timer.Tick += delegate { if (ticks++ == 0) { Click(context, "退出"); } else if (ticks > 25) { context.ExitThread(); } };
+                    timer.Start();
+                    Application.Run(context);
+                }
+                Assert.Equal(1, ticks);
+                Assert.False(((NotifyIcon)Field(context, "_tray")).Visible);
+            });
+        }
+
+        [Fact]
+        public void ClockTextIsParsedAndComparedWithTolerance()
+        {
+            Type type = Guard.GetType("TaskbarClockGuard.GuardContext");
+            Func<string, int?> parse = text => { object[] args = { text, 0 }; return (bool)Call(type, "TryParseClock", args) ? (int?)args[1] : null; };
+            Assert.Equal(845, parse("14:05"));
+            Assert.Equal(187, parse("下午 3:07"));
+            Assert.Equal(845, parse("14：05"));
+            Assert.Equal(new int?[] { null, null, null }, new[] { parse("25:10"), parse("3:7"), parse("星期五") });
+
+            Func<int, int, bool> close = (shown, now) => (bool)Call(type, "IsClose", shown, now);
+            DateTime time = DateTime.Now;
+            int now24 = time.Hour * 60 + time.Minute;
+            Assert.True(close(23 * 60 + 59, 1));
+            Assert.True(close(((time.Hour + 11) % 12 + 1) * 60 + time.Minute, now24));
+            Assert.False(close((now24 + 3) % 1440, now24));
         }
     }
 }
