@@ -112,6 +112,12 @@ namespace TaskbarClockGuard.Tests
             return Process.GetProcessesByName("explorer").Select(p => p.Id).ToArray();
         }
 
+        /// One stand-in Explorer runs and has brought the clock back to the current time.
+        static bool ExplorerIsBack()
+        {
+            return Explorers().Length == 1 && File.ReadAllText(Clock).Trim() == DateTime.Now.ToString("HH:mm");
+        }
+
         static void EndExplorers()
         {
             foreach (Process p in Process.GetProcessesByName("explorer")) { p.Kill(); p.WaitForExit(); }
@@ -163,7 +169,7 @@ namespace TaskbarClockGuard.Tests
                     }
                     Assert.False(WaitFor(() => Explorers().Length > 0, 3));
                     Call(context, "CheckTimerTick", null, EventArgs.Empty);
-                    Assert.True(WaitFor(() => Explorers().Length == 1 && File.ReadAllText(Clock).Trim() == DateTime.Now.ToString("HH:mm"), 15));
+                    Assert.True(WaitFor(ExplorerIsBack, 15));
                 }
             });
         }
@@ -286,7 +292,7 @@ namespace TaskbarClockGuard.Tests
                     ShowClock(Stale);
                     Click(context, "立即刷新任务栏时钟");
                     Assert.True(hung.WaitForExit(5000));
-                    Assert.True(WaitFor(() => Explorers().Length == 1 && File.ReadAllText(Clock).Trim() == DateTime.Now.ToString("HH:mm"), 10));
+                    Assert.True(WaitFor(ExplorerIsBack, 10));
                 }
             });
         }
