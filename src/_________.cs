@@ -431,8 +431,8 @@ namespace TaskbarClockGuard
                     {
                         // With reason "系统时间已变化" the text becomes that reason followed by
                         // "，任务栏已重新加载。"; with an empty reason only the default sentence is shown.
-                        string suffix = string.IsNullOrEmpty(reason) ? "任务栏已重新加载。" : reason + "，任务栏已重新加载。";
-                        Balloon("任务栏时钟已自动刷新", suffix);
+                        string message = string.IsNullOrEmpty(reason) ? "任务栏已重新加载。" : reason + "，任务栏已重新加载。";
+                        Balloon("任务栏时钟已自动刷新", message);
                     }
                 }
                 catch (Exception ex)
